@@ -446,7 +446,7 @@ namespace MacDMInstallManager
                 SetupLog.Fatal("OnFinally() exception: " + ex);
             }
 
-            return retVal;
+            return retVal && bInstallOK;
         }
         #endregion
 
@@ -670,7 +670,7 @@ namespace MacDMInstallManager
                 catch (Exception ex)
                 {
                     SetupLog.Warn("GetMacDMTargetVersion() error: " + ex.Message);
-                    newVersion = SetupHelper.CurrentFileVersion;
+                    newVersion = VersioningControl.GetCurrentFileVersion();
                 }
 
                 if (!string.IsNullOrEmpty(newVersion))
@@ -679,7 +679,7 @@ namespace MacDMInstallManager
                 }
 
                 //  Update setup Guid in MWConfig
-                string setupGuid = InstallManagerHelper.GetMWTemplateInforFromPackage(MWSettingEntryString.TemplateGuid_Setup);
+                string setupGuid = GetMWTemplateInforFromPackage(MWSettingEntryString.TemplateGuid_Setup);
                 ConfigurationHelper.UpdateMWConfig(MWSettingEntryString.TemplateGuid_Setup, setupGuid);
 
                 UpdateMWExpertSystemConfigFile();
@@ -908,7 +908,7 @@ namespace MacDMInstallManager
                     {
                         SetupLog.Info("Sending hotfix installation information to Service Center.");
 
-                        string existingVersion = OMInstallHelper.GetOMTargetVersion();
+                        string existingVersion = MacInstallerHelper.GetMacDMTargetVersion();
                         installOMStatus = ConfigurationHelper.GetInstallStatusDataSet(siteGuid, Guid.NewGuid(), existingVersion, this.InstallStatus, this.LastInstallationError, dbTypeString, true, string.Empty, this.HotfixTitle, out errorInfo, this.ErrorCode, VarDomainName);
                         if (installOMStatus != null)
                         {
@@ -1016,7 +1016,7 @@ namespace MacDMInstallManager
 
         private void RetrieveSettingsForUpgrade()
         {
-            this.PackageType = InstallManagerHelper.GetMWTemplateInforFromPackage(MWSettingEntryString.PackageType);
+            this.PackageType = GetMWTemplateInforFromPackage(MWSettingEntryString.PackageType);
             var objCustGuid = OMCommonDataProvider.GetValueFromMWConfig("CustomerGuid");
             if (!string.IsNullOrEmpty(objCustGuid))
             {
@@ -1243,7 +1243,7 @@ namespace MacDMInstallManager
 
             try
             {
-                string templateGuidString = InstallManagerHelper.GetMWTemplateInforFromPackage(MWSettingEntryString.TemplateGuid_Setup);
+                string templateGuidString = GetMWTemplateInforFromPackage(MWSettingEntryString.TemplateGuid_Setup);
                 if (string.IsNullOrEmpty(templateGuidString))
                 {
                     SetupLog.Info("TemplateGuid_Setup does not exist - generate a new GUID.");

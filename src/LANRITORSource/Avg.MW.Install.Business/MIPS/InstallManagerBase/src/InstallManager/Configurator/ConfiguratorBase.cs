@@ -3,14 +3,14 @@ using System.Diagnostics;
 
 using System.Xml.Serialization;
 
-using Avg.MW.OM.Business;
-using Avg.MW.OM.DataAccess;
+using Midalin.MW.OM.Business;
+using Midalin.MW.OM.DataAccess;
 using LANRITOR.Business.Administration.Common;
 using LANRITOR.Common;
 using LANRITOR.DataAccess.Sql;
 using LANRITOR.Setup;
 
-using Avg.MW.OMInstall.Business.InstallManager;
+using Midalin.MW.OMInstall.Business.InstallManager;
 
 using System.Security.Principal;
 

@@ -1,0 +1,10 @@
+namespace LANRITOR.Common.OMInstall
+{
+    public enum OMInstallStatus
+    {
+        InProgress,
+        Succeeded,
+        Failed,
+        Cancelled
+    }
+}

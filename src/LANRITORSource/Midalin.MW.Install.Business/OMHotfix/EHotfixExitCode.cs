@@ -1,0 +1,7 @@
+namespace Midalin.MW.Install.Business.OMHotfix
+{
+    public enum EHotfixExitCode
+    {
+        WaitingToLaunchHotfixInstaller
+    }
+}

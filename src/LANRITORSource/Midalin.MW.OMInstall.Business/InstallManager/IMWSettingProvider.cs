@@ -1,0 +1,7 @@
+namespace Midalin.MW.OMInstall.Business.InstallManager
+{
+    public interface IMWSettingProvider
+    {
+        string GetValue(string name);
+    }
+}
