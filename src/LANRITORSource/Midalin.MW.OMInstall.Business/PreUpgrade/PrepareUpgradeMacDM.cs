@@ -49,15 +49,7 @@ namespace Midalin.MW.OMInstall.Business.PreUpgrade
 
         public bool BackupApplication()
         {
-            return this.Run("back up the application to " + this.backupDir, delegate
-            {
-                if (Directory.Exists(this.backupDir))
-                {
-                    Directory.Delete(this.backupDir, true);
-                }
-
-                CopyDirectory(this.productInstallPath, this.backupDir);
-            });
+            return this.Run("back up the application to " + this.backupDir, delegate { ReplaceDirectory(this.productInstallPath, this.backupDir); });
         }
 
         public bool DeleteApplicationFolder()
@@ -104,15 +96,7 @@ namespace Midalin.MW.OMInstall.Business.PreUpgrade
 
         public bool RollbackMacDM()
         {
-            return this.Run("restore the application from " + this.backupDir, delegate
-            {
-                if (Directory.Exists(this.productInstallPath))
-                {
-                    Directory.Delete(this.productInstallPath, true);
-                }
-
-                CopyDirectory(this.backupDir, this.productInstallPath);
-            });
+            return this.Run("restore the application from " + this.backupDir, delegate { ReplaceDirectory(this.backupDir, this.productInstallPath); });
         }
 
         public bool RollbackDatabaseFile()
@@ -135,6 +119,16 @@ namespace Midalin.MW.OMInstall.Business.PreUpgrade
                 SetupLog.Fatal(string.Format("Failed to {0}: {1}", step, e.Message));
                 return false;
             }
+        }
+
+        private static void ReplaceDirectory(string source, string target)
+        {
+            if (Directory.Exists(target))
+            {
+                Directory.Delete(target, true);
+            }
+
+            CopyDirectory(source, target);
         }
 
         private static void CopyDirectory(string source, string target)
