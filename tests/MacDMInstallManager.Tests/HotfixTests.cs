@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Midalin.MW.OMInstall.Business.InstallManager;
 using Xunit;
@@ -27,6 +28,21 @@ namespace MacDMInstallManager.Tests
                 Assert.Equal(2, reports.Length);
                 Assert.Contains("<ProductName>Mac DM Patch 10.0.1</ProductName>", reports[1]);
                 Assert.Contains("<Version>10.0.0.0</Version>", reports[1]);
+            }
+        }
+
+        [Fact]
+        public void PatchWritingMuchToStandardErrorDoesNotHang()
+        {
+            using (MacDMPackage package = new MacDMPackage())
+            {
+                package.LayOutAgent("10.0.0.0");
+                package.AddHotfix("Mac DM Patch 10.0.1", 0, "MWOMPostUpgrade.exe", "System.Console.Error.Write(new string('e', 200000));");
+                package.StartServiceCenter();
+
+                Task<int> run = Task.Run(() => package.Run("NewInstall"));
+                Assert.True(run.Wait(TimeSpan.FromMinutes(2)), "MacDMInstallManager.exe hangs on the patch's standard error.");
+                Assert.Equal(0, run.Result);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using Xunit;
@@ -64,19 +65,25 @@ namespace MacDMInstallManager.Tests
         }
 
         // MacDMSetup.pkg in the package root: a tar archive of stubs/agent with a LANRITOR.Setup.dll of the version given.
-        public void AddSetupPackage(string version)
+        public void AddSetupPackage(string version, bool connectionStrings = true)
         {
             string stage = Path.Combine(this.Root, "new");
             Directory.CreateDirectory(stage + AgentPath);
             Exec("cp", string.Format("-r \"{0}/agent/bin\" {1}{2}", Stubs, stage, AgentPath));
             SetupDll(stage + AgentPath + "bin", version);
+            if (!connectionStrings)
+            {
+                RemoveConnectionStrings(stage + AgentPath + "bin/MWExpertSystem.exe.config");
+            }
+
             Exec("tar", string.Format("-cf \"{0}/MacDMSetup.pkg\" -C \"{1}\" Applications", this.Root, stage));
         }
 
-        // HotfixXML.zip in the installer's folder, holding an MWOMPostUpgrade.exe that writes bin/patched.txt and exits with the code given.
-        public void AddHotfix(string title, int exitCode, string entryName)
+        // HotfixXML.zip in the installer's folder, holding an MWOMPostUpgrade.exe that runs the statements given, writes bin/patched.txt
+        // and exits with the code given.
+        public void AddHotfix(string title, int exitCode, string entryName, string statements = "")
         {
-            string source = string.Format("[assembly: System.Reflection.AssemblyTitle(\"{0}\")] class Patch {{ static int Main() {{ System.IO.File.WriteAllText(\"{1}bin/patched.txt\", \"patched\"); return {2}; }} }}", title, AgentPath, exitCode);
+            string source = string.Format("[assembly: System.Reflection.AssemblyTitle(\"{0}\")] class Patch {{ static int Main() {{ {3} System.IO.File.WriteAllText(\"{1}bin/patched.txt\", \"patched\"); return {2}; }} }}", title, AgentPath, exitCode, statements);
             string exe = Compile(source, "exe", "MWOMPostUpgrade.exe");
             using (ZipArchive zip = ZipFile.Open(Path.Combine(this.InstallerDir, "HotfixXML.zip"), ZipArchiveMode.Create))
             {
@@ -131,6 +138,12 @@ namespace MacDMInstallManager.Tests
         public string RegistryValues(string key)
         {
             return File.ReadAllText(Path.Combine(this.RegistryKeyDir(key), "values.xml"));
+        }
+
+        // Takes the connectionStrings section out of an MWExpertSystem.exe.config.
+        public static void RemoveConnectionStrings(string configFile)
+        {
+            File.WriteAllText(configFile, Regex.Replace(File.ReadAllText(configFile), @"\s*<connectionStrings>.*?</connectionStrings>", string.Empty, RegexOptions.Singleline));
         }
 
         public static string FileVersion(string file)

@@ -82,6 +82,21 @@ namespace MacDMInstallManager.Tests
         }
 
         [Fact]
+        public void ConfigThatCannotBeUpdatedFailsAndUninstalls()
+        {
+            using (MacDMPackage package = new MacDMPackage())
+            {
+                package.LayOutAgent("10.0.0.0");
+                MacDMPackage.RemoveConnectionStrings(MacDMPackage.AgentPath + "bin/MWExpertSystem.exe.config");
+                package.StartServiceCenter();
+
+                Assert.Equal(255, package.Run("NewInstall"));
+                Assert.Equal((int)InstallPackageErrorCode.Unexpected_Install_Error, package.FailureCode);
+                Assert.False(Directory.Exists(MacDMPackage.AgentPath));
+            }
+        }
+
+        [Fact]
         public void ExceptionDuringInstallIsAFailure()
         {
             using (MacDMPackage package = new MacDMPackage())

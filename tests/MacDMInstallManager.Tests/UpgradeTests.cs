@@ -76,5 +76,24 @@ namespace MacDMInstallManager.Tests
                 Assert.Equal("", package.MWConfig("Version"));
             }
         }
+
+        [Fact]
+        public void ConfigThatCannotBeUpdatedRollsBackUpgrade()
+        {
+            using (MacDMPackage package = new MacDMPackage())
+            {
+                package.LayOutAgent("10.0.0.0");
+                package.StartServiceCenter();
+                Assert.Equal(0, package.Run("NewInstall"));
+                string config = File.ReadAllText(ConfigFile);
+                package.AddSetupPackage("10.1.0.0", false);
+
+                Assert.Equal(255, package.Run("Upgrade"));
+                Assert.Equal((int)InstallPackageErrorCode.Unexpected_Install_Error, package.FailureCode);
+                Assert.Equal("10.0.0.0", MacDMPackage.FileVersion(SetupDll));
+                Assert.Equal(config, File.ReadAllText(ConfigFile));
+                Assert.Equal("", package.MWConfig("Version"));
+            }
+        }
     }
 }

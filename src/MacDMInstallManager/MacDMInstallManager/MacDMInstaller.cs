@@ -258,9 +258,12 @@ namespace MacDMInstallManager
             if (!useShellExe && wait)
             {
                 process.BeginOutputReadLine();
+                // Standard error is read too, so that the process never blocks on a full pipe.
+                process.BeginErrorReadLine();
 
                 process.WaitForExit();
                 process.CancelOutputRead();
+                process.CancelErrorRead();
 
                 if (!standardOutput.ToString().Trim().Equals(standardOutputLabel.Trim()))
                 {
@@ -492,7 +495,10 @@ namespace MacDMInstallManager
             #region Update dbConnectionString to be correct
             try
             {
-                UpdateMWExpertSystemConfigFile();
+                if (!UpdateMWExpertSystemConfigFile())
+                {
+                    throw new InvalidOperationException("MWExpertSystem.exe.config was not updated.");
+                }
             }
             catch (Exception exd)
             {
@@ -502,6 +508,8 @@ namespace MacDMInstallManager
                 this.LastInstallationError = "Failed to update DataConnectionString from MWExpertSystem.";
                 SetupLog.Fatal(this.LastInstallationError + " Exception: " + exd.ToString());
                 bRet = false;
+
+                return false;
             }
             #endregion
 
@@ -682,7 +690,10 @@ namespace MacDMInstallManager
                 string setupGuid = GetMWTemplateInforFromPackage(MWSettingEntryString.TemplateGuid_Setup);
                 ConfigurationHelper.UpdateMWConfig(MWSettingEntryString.TemplateGuid_Setup, setupGuid);
 
-                UpdateMWExpertSystemConfigFile();
+                if (!UpdateMWExpertSystemConfigFile())
+                {
+                    throw new InvalidOperationException("MWExpertSystem.exe.config was not updated.");
+                }
                 ConfigurationHelper.SaveSCMessagingURLToMWExpertSystemConfig(this.SCMessagingURL, out concatPSU);
                 ConfigurationHelper.SaveSCURLToMWExpertSystemConfig(this.SCURL, out concatPSU);
             }
@@ -694,6 +705,12 @@ namespace MacDMInstallManager
                 this.ErrorCode = InstallPackageErrorCode.Unexpected_Install_Error;
                 this.InstallStatus = OMInstallStatus.Failed;
                 bRet = false;
+
+                prepare.RollbackMacDM();
+                prepare.RollbackDatabaseFile();
+                SetupHelper.LoadMWExpertSystem();
+
+                return bRet;
             }
             #endregion
 
