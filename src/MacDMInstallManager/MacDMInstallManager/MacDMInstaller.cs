@@ -245,7 +245,7 @@ namespace MacDMInstallManager
 
             if (!useShellExe && wait)
             {
-                process.OutputDataReceived += (seder, e) =>
+                process.OutputDataReceived += (sender, e) =>
                 {
                     standardOutput.Append(Environment.NewLine);
                     standardOutput.Append(e.Data);
@@ -556,7 +556,7 @@ namespace MacDMInstallManager
 
             #region Prepare for Upgrade
 
-            string concatPSU = string.Empty;
+            string saveError = string.Empty;
 
             string currentVersion = MacInstallerHelper.GetMacDMTargetVersion();
             SetupLog.Info(string.Format("Existing version: {0}", currentVersion));
@@ -694,8 +694,8 @@ namespace MacDMInstallManager
                 {
                     throw new InvalidOperationException("MWExpertSystem.exe.config was not updated.");
                 }
-                ConfigurationHelper.SaveSCMessagingURLToMWExpertSystemConfig(this.SCMessagingURL, out concatPSU);
-                ConfigurationHelper.SaveSCURLToMWExpertSystemConfig(this.SCURL, out concatPSU);
+                ConfigurationHelper.SaveSCMessagingURLToMWExpertSystemConfig(this.SCMessagingURL, out saveError);
+                ConfigurationHelper.SaveSCURLToMWExpertSystemConfig(this.SCURL, out saveError);
             }
             catch (Exception ex)
             {
@@ -789,7 +789,7 @@ namespace MacDMInstallManager
                 {
                     AdminProxy.CurrentAdminProxy = new Midalin.MW.OM.Business.OMAdminProxy();
 
-                    IOMInstallerServiceV6 qoIOMInstallerService = AdminProxy.CurrentAdminProxy.GetInstallerService();
+                    IOMInstallerServiceV6 installerService = AdminProxy.CurrentAdminProxy.GetInstallerService();
 
                     //  Mac DM will be of DeviceManager type
                     DeviceManager managedDevice = new DeviceManager();
@@ -805,22 +805,22 @@ namespace MacDMInstallManager
                     SCRegistrationResponse rtn = new SCRegistrationResponse();
                     if (this.IsUpgrade)
                     {
-                        rtn = qoIOMInstallerService.ReRegisterAgent(managedDevice);
+                        rtn = installerService.ReRegisterAgent(managedDevice);
                     }
                     else
                     {
-                        rtn = qoIOMInstallerService.RegisterAgent(managedDevice);
+                        rtn = installerService.RegisterAgent(managedDevice);
                     }
                     if (!rtn.Success)
                     {
                         bRet = false;
-                        string msgMsg = string.Empty;
+                        string errorMessages = string.Empty;
 
-                        foreach (string msg2 in rtn.ErrorMessages)
+                        foreach (string errorMessage in rtn.ErrorMessages)
                         {
-                            msgMsg += msg2;
+                            errorMessages += errorMessage;
                         }
-                        SetupLog.Fatal("Unable to register with the Service Center - DeviceManager.RegisterAgent() response ErrorMessage: " + msgMsg);
+                        SetupLog.Fatal("Unable to register with the Service Center - DeviceManager.RegisterAgent() response ErrorMessage: " + errorMessages);
                     }
                 }
                 catch (Exception registerOMExp)
@@ -984,15 +984,15 @@ namespace MacDMInstallManager
                 bRet = false;
             }
 
-            string concatPSU = string.Empty;
+            string saveError = string.Empty;
             if (bRet)
             {
-                bRet = configurator.SaveSCUrl(out concatPSU);
+                bRet = configurator.SaveSCUrl(out saveError);
             }
 
             if (!bRet)
             {
-                SetupLog.Fatal("Failed to save OML settings to database: " + concatPSU);
+                SetupLog.Fatal("Failed to save OML settings to database: " + saveError);
             }
 
             return bRet;

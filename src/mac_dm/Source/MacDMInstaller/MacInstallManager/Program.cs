@@ -136,9 +136,9 @@ namespace MacDMInstallManager
             {
                 string currentDir = Utils.GetCurrentDir();
                 string failureTxtFilePath = Path.Combine(currentDir, "MacDMInstallManagerFailed.txt");
-                using (StreamWriter jar = File.CreateText(failureTxtFilePath))
+                using (StreamWriter writer = File.CreateText(failureTxtFilePath))
                 {
-                    jar.WriteLine(Convert.ToInt32(errorCode));
+                    writer.WriteLine(Convert.ToInt32(errorCode));
                 }
             }
             catch (Exception ee)
